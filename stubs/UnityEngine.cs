@@ -9,14 +9,23 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public class MonoBehaviour
+    public class Object
+    {
+        /// <summary>The engine frees the object's native memory here; the stand-in holds none.</summary>
+        public static void Destroy(Object obj)
+        {
+        }
+    }
+
+    public class MonoBehaviour : Object
     {
         private readonly List<IEnumerator> coroutines = new List<IEnumerator>();
+        private readonly List<IEnumerator> started = new List<IEnumerator>();
 
-        /// <summary>Runs the coroutine to its first yield; StepCoroutines goes on with it.</summary>
+        /// <summary>Runs the coroutine to its first yield; StepCoroutines goes on with it from the next frame.</summary>
         public void StartCoroutine(IEnumerator routine)
         {
-            if (Run(routine)) coroutines.Add(routine);
+            if (Run(routine)) started.Add(routine);
         }
 
         /// <summary>Steps every running coroutine once; the host calls this once a frame.</summary>
@@ -26,6 +35,8 @@ namespace UnityEngine
             {
                 if (!Run(routine)) coroutines.Remove(routine);
             }
+            coroutines.AddRange(started);
+            started.Clear();
         }
 
         /// <summary>Calls the script's method of that name, private ones too, if it has one.</summary>
@@ -122,7 +133,7 @@ namespace UnityEngine
     public enum TextureFormat { RGB24, RGBA32 }
 
     /// <summary>Holds its pixels on the CPU, row 0 at the bottom as in the engine.</summary>
-    public class Texture2D
+    public class Texture2D : Object
     {
         public readonly int width, height;
         private readonly Color[] pixels;
