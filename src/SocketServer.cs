@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Text;
+using System.Globalization;
 using Windows.Kinect;
 
 /// <summary>
@@ -38,6 +39,10 @@ public class SocketServer : MonoBehaviour {
     /// on every exit path.
     /// </summary>
     private bool doneSending = true;
+    /// <summary>
+    /// Held by a frame coroutine from its length header to its JPEG bytes, and by every string send.
+    /// </summary>
+    private readonly object sendLock = new object();
     private KinectSensor sensor;
 
     private Thread LisThread;
@@ -49,6 +54,10 @@ public class SocketServer : MonoBehaviour {
     /// data is polled.
     /// </summary>
     private bool hasConnected = false;
+    /// <summary>
+    /// Set by the receive thread when it stops on an error; FixedUpdate shows it on the main thread.
+    /// </summary>
+    private string listenStatus;
 
     /// <summary>
     /// Colour frame size; the colour downsampling reads these as the source texture's row width and
@@ -114,6 +123,10 @@ public class SocketServer : MonoBehaviour {
         catch (System.Exception e)
         {
             ShowStatus(e.Message);
+            if (LisSocket != null)
+            {
+                LisSocket.Close();
+            }
             if (LisThread != null)
             {
                 LisThread.Abort();
@@ -131,7 +144,14 @@ public class SocketServer : MonoBehaviour {
                 // Each Receive reads at most 100 bytes, and trailing zero padding is trimmed off,
                 // so only a single-character message selects a mode.
                 byte[] rece = new byte[100];
-                newSocket.Receive(rece);
+                if (newSocket.Receive(rece) == 0)
+                {
+                    // The client closed the connection: the socket is closed here too, and this
+                    // thread stops.
+                    newSocket.Close();
+                    hasConnected = false;
+                    break;
+                }
                 strRec = Encoding.Default.GetString(rece).Trim('\0');
                 Debug.Log("Received: [" + strRec + "]");
 
@@ -174,7 +194,7 @@ public class SocketServer : MonoBehaviour {
                 // new listener is started.
                 hasConnected = false;
                 Debug.Log(e.ToString());
-                ShowStatus(e.ToString());
+                listenStatus = e.ToString();
                 LisThread.Abort();
                 break;
             }
@@ -211,7 +231,10 @@ public class SocketServer : MonoBehaviour {
         // Every string message ends with a zero byte, which the client can use to tell where it
         // stops.
         byte[] b = Encoding.Default.GetBytes(s + "\0");
-        newSocket.Send(b);
+        lock (sendLock)
+        {
+            newSocket.Send(b);
+        }
 
     }
     
@@ -231,6 +254,11 @@ public class SocketServer : MonoBehaviour {
 
     void FixedUpdate() {
         if (!hasConnected) {
+
+            if (listenStatus != null) {
+                ShowStatus(listenStatus);
+                listenStatus = null;
+            }
 
             if (newSocket != null) {
                 if (newSocket.Connected) {
@@ -334,7 +362,7 @@ public class SocketServer : MonoBehaviour {
                             else
                             {                               
                                 float deltaMotionX = maxPos.x - lastMotionX;                             
-                                SendString(deltaMotionX.ToString("f5"));
+                                SendString(deltaMotionX.ToString("f5", CultureInfo.InvariantCulture));
                                 lastMotionX = maxPos.x;                               
                             }
                         }
@@ -396,7 +424,7 @@ public class SocketServer : MonoBehaviour {
 
                 foreach (Windows.Kinect.Joint j in body.Joints.Values)
                 {
-                    sendString += (j.Position.X * 10).ToString() + "," + (j.Position.Y * 10).ToString() + "," + (j.Position.Z * -10).ToString() + "|";
+                    sendString += (j.Position.X * 10).ToString(CultureInfo.InvariantCulture) + "," + (j.Position.Y * 10).ToString(CultureInfo.InvariantCulture) + "," + (j.Position.Z * -10).ToString(CultureInfo.InvariantCulture) + "|";
                 }
 
                 // Drops the trailing "|" separator.
@@ -450,7 +478,7 @@ public class SocketServer : MonoBehaviour {
 
                 foreach (Windows.Kinect.Joint j in body.Joints.Values)
                 {                  
-                    sendString += (j.Position.X * 10).ToString() + "," + (j.Position.Y * 10).ToString() + "," + (j.Position.Z * 10).ToString() + "|";
+                    sendString += (j.Position.X * 10).ToString(CultureInfo.InvariantCulture) + "," + (j.Position.Y * 10).ToString(CultureInfo.InvariantCulture) + "," + (j.Position.Z * 10).ToString(CultureInfo.InvariantCulture) + "|";
                     states += ((int)j.TrackingState).ToString() + "|";
                 }
 
@@ -512,11 +540,16 @@ public class SocketServer : MonoBehaviour {
             yield return 1;
         }
 
+        Destroy(newTex);
+
         // The frame is sent in two parts: a length header "L<n>" with its zero terminator, then
-        // the raw JPEG bytes one frame later.
+        // the raw JPEG bytes one frame later; the send lock is held from one to the other, so the
+        // receive thread's acknowledgement cannot come between them.
+        Monitor.Enter(sendLock);
         SendString("L" + jEncoder.GetBytes().Length.ToString());
         yield return 1;
         SendBytes(jEncoder.GetBytes());
+        Monitor.Exit(sendLock);
 
         doneSending = true;
     }
@@ -567,9 +600,13 @@ public class SocketServer : MonoBehaviour {
             yield return 1;
         }
 
+        Destroy(newTex);
+
+        Monitor.Enter(sendLock);
         SendString("L" + jEncoder.GetBytes().Length.ToString());
         yield return 1;
         SendBytes(jEncoder.GetBytes());
+        Monitor.Exit(sendLock);
 
         doneSending = true;        
     }
@@ -613,9 +650,13 @@ public class SocketServer : MonoBehaviour {
             yield return 1;
         }
 
+        Destroy(newTex);
+
+        Monitor.Enter(sendLock);
         SendString("L" + jEncoder.GetBytes().Length.ToString());
         yield return 1;
         SendBytes(jEncoder.GetBytes());
+        Monitor.Exit(sendLock);
 
         doneSending = true;        
     }

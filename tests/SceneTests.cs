@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -52,6 +53,8 @@ public class SceneTests : IDisposable
 
     void Steps(int n)
     {
+        // The scene runs under a locale that writes decimals with a comma.
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
         for (int i = 0; i < n; i++) scene.Step();
     }
 
@@ -150,13 +153,17 @@ public class SceneTests : IDisposable
         Assert.Equal(SocketServer.PollDataMode.Skeleton, scene.server.pollDataMode);
     }
 
-    [Fact]
-    public void AResetEndsTheReceiveThread()
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void AResetOrAPlainCloseEndsTheReceiveThread(bool reset)
     {
         Thread receive = (Thread)typeof(SocketServer).GetField("LisThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(scene.server);
-        client.Close();
+        if (reset) client.Close(); else client.Shutdown(SocketShutdown.Send);
         Assert.True(receive.Join(5000));
-        Assert.Contains("Connection reset", Status);
+        scene.Step();
+        // A reset shows its error; after a plain close the scene does not take itself for connected.
+        Assert.Contains(reset ? "Connection reset" : "Start Listening", Status);
     }
 
     static string Joints(string first, string rest, int count)
@@ -197,9 +204,9 @@ public class SceneTests : IDisposable
     public void VrSendsTheFirstTrackedBodyWithZNegated()
     {
         Mode("5");
-        Write("bodies.txt", "3:0.5,1.5,2,2;4:1,1,1,2");
+        Write("bodies.txt", "3:0.25,1.5,2,2;4:1,1,1,2");
         Steps(6);
-        string joints = Joints("5,15,-20", "0,0,0", 25);
+        string joints = Joints("2.5,15,-20", "0,0,0", 25);
         Assert.Equal(joints.Length + "!" + joints, Message());
     }
 
@@ -214,6 +221,14 @@ public class SceneTests : IDisposable
         Assert.Equal(new[] { 0, 255, 0 }, Rgb(image.GetPixel(150, 80)));
         Assert.Equal(new[] { 0, 0, 255 }, Rgb(image.GetPixel(40, 25)));
         Assert.Equal(new[] { 255, 255, 255 }, Rgb(image.GetPixel(150, 25)));
+
+        // A mode code that comes between a frame's header and its bytes is echoed after the bytes.
+        while (client.Available == 0) scene.Step();
+        client.Send(Encoding.ASCII.GetBytes("2"));
+        Thread.Sleep(200);
+        scene.Step();
+        new Bitmap(new MemoryStream(Read(int.Parse(Message().Substring(1)))));
+        Assert.Equal("2", Message());
     }
 
     static int[] Rgb(Color c)
