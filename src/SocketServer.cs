@@ -615,15 +615,15 @@ public class SocketServer : MonoBehaviour {
     {
         doneSending = false;
 
-        Texture2D texColor = infraredManager.GetInfraredTexture();
+        Texture2D texInfrared = infraredManager.GetInfraredTexture();
 
-        if (texColor == null)
+        if (texInfrared == null)
         {
             doneSending = true;
             yield break;
         }
 
-        Color[] colors = texColor.GetPixels();
+        Color[] colors = texInfrared.GetPixels();
         // Same 2× downsampling as depth, which relies on the infrared texture being 512 wide.
         Color[] newColors = new Color[54272]; //256*212
 
