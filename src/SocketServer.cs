@@ -342,18 +342,18 @@ public class SocketServer : MonoBehaviour {
                         Windows.Kinect.Joint rightHand = body.Joints[JointType.HandRight];
                         Windows.Kinect.Joint spineBase = body.Joints[JointType.SpineBase];
 
-                        Vector3 postLeftHand = new Vector3(leftHand.Position.X, leftHand.Position.Y, leftHand.Position.Z);
-                        Vector3 postRightHand = new Vector3(rightHand.Position.X, rightHand.Position.Y, rightHand.Position.Z);
-                        Vector3 postSpineBase = new Vector3(spineBase.Position.X, spineBase.Position.Y, spineBase.Position.Z);
+                        Vector3 posLeftHand = new Vector3(leftHand.Position.X, leftHand.Position.Y, leftHand.Position.Z);
+                        Vector3 posRightHand = new Vector3(rightHand.Position.X, rightHand.Position.Y, rightHand.Position.Z);
+                        Vector3 posSpineBase = new Vector3(spineBase.Position.X, spineBase.Position.Y, spineBase.Position.Z);
 
-                        Vector3 maxPos = postLeftHand.y > postRightHand.y ? postLeftHand : postRightHand;
+                        Vector3 maxPos = posLeftHand.y > posRightHand.y ? posLeftHand : posRightHand;
 
-                        Debug.Log(maxPos.y - postSpineBase.y);
+                        Debug.Log(maxPos.y - posSpineBase.y);
 
                         // A swipe counts only while the higher hand is nearer the sensor than the
                         // spine base and more than 0.3 m above it; while it lasts, each step sends
                         // the change in x since the last step.
-                        if (maxPos.z < postSpineBase.z && maxPos.y - postSpineBase.y > 0.3f)
+                        if (maxPos.z < posSpineBase.z && maxPos.y - posSpineBase.y > 0.3f)
                         {
                             if (lastMotionX == 0)
                             {
@@ -371,7 +371,7 @@ public class SocketServer : MonoBehaviour {
                             lastMotionX = 0;
                         }
 
-                        Debug.Log(postLeftHand.ToString("f2"));                            
+                        Debug.Log(posLeftHand.ToString("f2"));                            
                         // Only the first tracked body is used.
                         break;
                     }                        
